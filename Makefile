@@ -1,10 +1,18 @@
-# Builds the installer, then runs the tests.
+# Builds the installer, the stand-ins of stubs/ and the sample payload, then runs the tests with
+# the stand-ins where the installer finds them.
 export MONO_IOMAP = all
+export LD_LIBRARY_PATH := $(CURDIR)/stubs/setupapi
 
 test: build
 	dotnet test tests
 
-build:
+build: stubs/setupapi/libsetupapi.so stubs/payload/1.cab
 	dotnet build src
+
+stubs/setupapi/libsetupapi.so: stubs/setupapi/setupapi.c
+	gcc -shared -fPIC -Wall -o $@ $< -lmspack
+
+stubs/payload/1.cab: stubs/payload/make-cab.sh
+	bash $< stubs/payload
 
 .PHONY: test build

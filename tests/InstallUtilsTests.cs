@@ -1,0 +1,37 @@
+using System.IO;
+using Xunit;
+
+namespace ACLMInstaller.Tests
+{
+    /// <summary>
+    /// The install and uninstall steps' error paths, run in this process: the installer's folder
+    /// is the tests' own output folder.
+    /// </summary>
+    public class InstallUtilsTests
+    {
+        private readonly InstallUtils installUtils = new InstallUtils();
+
+        [Fact]
+        public void ExtractAllCab_FailsWithoutCab()
+        {
+            File.Delete(InstallUtils.tempDir + @"\1.cab");
+
+            Assert.False(installUtils.ExtractAllCab());
+        }
+
+        [Fact]
+        public void ExtractAllCab_FailsWhenCabIsNoCabinet()
+        {
+            File.WriteAllText(InstallUtils.tempDir + @"\1.cab", "not a cabinet");
+            try
+            {
+                Assert.False(installUtils.ExtractAllCab());
+            }
+            finally
+            {
+                File.Delete(InstallUtils.tempDir + @"\1.cab");
+                installUtils.DeleteExtractedFiles();
+            }
+        }
+    }
+}
