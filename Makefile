@@ -1,16 +1,19 @@
 # Builds the installer, the stand-ins of stubs/ and the sample payload, then runs the tests with
 # the stand-ins where the installer finds them.
 export MONO_IOMAP = all
-export LD_LIBRARY_PATH := $(CURDIR)/stubs/setupapi
+export LD_LIBRARY_PATH := $(CURDIR)/stubs/setupapi:$(CURDIR)/stubs/fusion
 
 test: build
 	dotnet test tests
 
-build: stubs/setupapi/libsetupapi.so stubs/payload/1.cab
+build: stubs/setupapi/libsetupapi.so stubs/fusion/libfusion.so stubs/payload/1.cab
 	dotnet build src
 
 stubs/setupapi/libsetupapi.so: stubs/setupapi/setupapi.c
 	gcc -shared -fPIC -Wall -o $@ $< -lmspack
+
+stubs/fusion/libfusion.so: stubs/fusion/fusion.c
+	gcc -shared -fPIC -Wall -o $@ $<
 
 stubs/payload/1.cab: stubs/payload/make-cab.sh
 	bash $< stubs/payload

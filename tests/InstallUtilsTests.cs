@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -10,6 +11,17 @@ namespace ACLMInstaller.Tests
     public class InstallUtilsTests
     {
         private readonly InstallUtils installUtils = new InstallUtils();
+
+        internal static string Gacutil(string arguments)
+        {
+            ProcessStartInfo psi = new ProcessStartInfo("gacutil", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process gacutil = Process.Start(psi))
+            {
+                string output = gacutil.StandardOutput.ReadToEnd();
+                gacutil.WaitForExit();
+                return output;
+            }
+        }
 
         [Fact]
         public void ExtractAllCab_FailsWithoutCab()
@@ -32,6 +44,23 @@ namespace ACLMInstaller.Tests
                 File.Delete(InstallUtils.tempDir + @"\1.cab");
                 installUtils.DeleteExtractedFiles();
             }
+        }
+
+        [Fact]
+        public void CopyFilesGac_FailsWhenAssembliesAreMissing()
+        {
+            installUtils.DeleteExtractedFiles();
+
+            Assert.False(installUtils.CopyFilesGac());
+        }
+
+        [Fact]
+        public void DeleteFilesGac_FailsWhenNeitherAssemblyIsInstalled()
+        {
+            Gacutil("-u IXVEVO.ActiveCheckLocalMode.ServiceFacade");
+            Gacutil("-u IXVEVO.ActiveCheckLocalMode.SessionManager");
+
+            Assert.False(installUtils.DeleteFilesGac());
         }
     }
 }
