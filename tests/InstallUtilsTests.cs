@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using Microsoft.Win32;
 using Xunit;
 
 namespace ACLMInstaller.Tests
@@ -61,6 +62,14 @@ namespace ACLMInstaller.Tests
             Gacutil("-u IXVEVO.ActiveCheckLocalMode.SessionManager");
 
             Assert.False(installUtils.DeleteFilesGac());
+        }
+
+        [Fact]
+        public void DeleteRegistry_FailsWithoutKey()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\MellaDor\CPSS8", false);
+
+            Assert.False(installUtils.DeleteRegistry());
         }
     }
 }
