@@ -42,10 +42,11 @@ namespace System.Management
             if (Directory.Exists(dmiDir))
             {
                 ManagementObject instance = new ManagementObject();
-                foreach (string property in select.Groups[1].Value.Split(','))
+                foreach (string selected in select.Groups[1].Value.Split(','))
                 {
-                    string file = Path.Combine(dmiDir, dmiFiles[property.Trim()]);
-                    instance[property.Trim()] = File.Exists(file) ? File.ReadAllText(file).Trim() : null;
+                    string property = selected.Trim();
+                    string file = Path.Combine(dmiDir, dmiFiles[property]);
+                    instance[property] = File.Exists(file) ? File.ReadAllText(file).Trim() : null;
                 }
                 instances.Add(instance);
             }
