@@ -230,6 +230,7 @@ namespace ACLMInstaller
                 psi.Arguments = @"/s " + "\"" + extractedFilesDir + @"ACLMRegistry.reg" + "\"";
                 Process proceLoadRegistry = Process.Start(psi);
                 proceLoadRegistry.WaitForExit();
+                proceLoadRegistry.Close();
 
                 LogUtil.LogMsg("Successfully created registry keys");
             }
@@ -255,6 +256,7 @@ namespace ACLMInstaller
                     // even though the log mentions ProductLine.
                     RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\" + str64RegPath + "MellaDor\\CPSS8\\ActiveCheck", true);
                     key.SetValue("SysID", sys.SysId);
+                    key.Close();
                     LogUtil.LogMsg("Successfully set registry key values for ProductLine and SysId");
                     return true;
                 }
@@ -341,8 +343,6 @@ namespace ACLMInstaller
         //clean up the installer copy in temp dir, and save the latest one to ACLM folder
         internal bool MoveInstallerToModuleFolder(string fileName)
         {
-            // Ret is never set to true, so this method always returns false, even after a
-            // successful copy.
             bool Ret = false;
             try
             {
@@ -367,6 +367,7 @@ namespace ACLMInstaller
                             LogUtil.LogMsg("MoveInstallerToModuleFolder:: start to copy file");
                             File.Copy(strInstallerPath, targetInstallerPath);
                             LogUtil.LogMsg("MoveInstallerToModuleFolder:: finished copy file");
+                            Ret = true;
                         }
                     }
                 }
@@ -397,6 +398,7 @@ namespace ACLMInstaller
                 proc.StartInfo = info;
                 proc.Start();
                 proc.WaitForExit();
+                proc.Close();
             }
             catch (Exception e)
             {
@@ -451,6 +453,7 @@ namespace ACLMInstaller
                             }
                         }
                     }
+                    wiUserDataProducts.Close();
                 }
             }
             catch (Exception e)
@@ -465,9 +468,8 @@ namespace ACLMInstaller
         {
             get
             {
-                // Detection relies on a hard-coded C: Windows path, so a system installed on
-                // another drive is reported as 32-bit.
-                if (File.Exists("c:\\windows\\syswow64\\notepad.exe"))
+                // Looks in the Windows folder that windir names, whichever drive or folder it is on.
+                if (File.Exists(Environment.GetEnvironmentVariable("windir") + "\\syswow64\\notepad.exe"))
                 {
                     return true;
                 }
@@ -486,8 +488,10 @@ namespace ACLMInstaller
 
                 // Checks for the key first so a clean machine does not throw from
                 // DeleteSubKeyTree.
-                if (Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + prefix_reg + "MellaDor\\CPSS8") != null)
+                RegistryKey cpss8Key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + prefix_reg + "MellaDor\\CPSS8");
+                if (cpss8Key != null)
                 {
+                    cpss8Key.Close();
                     Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + prefix_reg + "MellaDor\\CPSS8");
                 }
             }
@@ -562,6 +566,7 @@ namespace ACLMInstaller
                     // The ?? guards against a stored value that is not a string. A non-string
                     // value would fail the cast and land in the catch, which returns false.
                     string version = (string)(subKey.GetValue("Version", "") ?? "");
+                    subKey.Close();
                     if (!string.IsNullOrEmpty(version))
                     {
                         // new Version throws on text such as "8" with no dot, and that case also

@@ -54,8 +54,10 @@ namespace ACLMInstaller
                     fStream = new FileStream(strFileName, FileMode.Create, FileAccess.Write);
                 }
 
-                fStream.Write(info, 0, info.Length);
-                fStream.Close();
+                using (fStream)
+                {
+                    fStream.Write(info, 0, info.Length);
+                }
             }
             catch (Exception)
             {

@@ -20,15 +20,15 @@ namespace ACLMInstaller
 
                 LogUtil.LogMsg("Installation starting.");
 
-                // The loop body runs once. Each ret assignment overwrites the previous one, so a
-                // failed step does not stop the later steps.
+                // The loop body runs once. A failed step skips the steps after it, but the extracted
+                // files are still deleted.
                 while (true == ret)
                 {
                    ret = insUtil.ExtractAllCab();
-                   ret = insUtil.CopyFilesProgramFiles();
-                   ret = insUtil.CopyFilesGac();
-                   ret = insUtil.ExtractRegistry();
-                   ret = insUtil.SetRegistryValues();                   
+                   ret = ret && insUtil.CopyFilesProgramFiles();
+                   ret = ret && insUtil.CopyFilesGac();
+                   ret = ret && insUtil.ExtractRegistry();
+                   ret = ret && insUtil.SetRegistryValues();                   
                    ret = insUtil.DeleteExtractedFiles();
 
                    //only once

@@ -6,8 +6,8 @@ using Xunit;
 namespace ACLMInstaller.Tests
 {
     /// <summary>
-    /// The install and uninstall steps' error paths, run in this process: the installer's folder
-    /// is the tests' own output folder.
+    /// The install and uninstall steps' results and error paths, run in this process: the
+    /// installer's folder is the tests' own output folder.
     /// </summary>
     public class InstallUtilsTests
     {
@@ -45,6 +45,17 @@ namespace ACLMInstaller.Tests
                 File.Delete(InstallUtils.tempDir + @"\1.cab");
                 installUtils.DeleteExtractedFiles();
             }
+        }
+
+        [Fact]
+        public void MoveInstallerToModuleFolder_SucceedsWhenCopied()
+        {
+            string moduleDir = InstallUtils.programFilesPath + @"\MellaDor\IXVEVO Support Solutions\Modules\";
+            Directory.CreateDirectory(moduleDir);
+            File.Delete(moduleDir + "ACLMInstaller.exe");
+
+            Assert.True(installUtils.MoveInstallerToModuleFolder("ACLMInstaller.exe"));
+            Assert.True(File.Exists(moduleDir + "ACLMInstaller.exe"));
         }
 
         [Fact]
