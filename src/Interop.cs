@@ -120,7 +120,7 @@ namespace ACLMInstaller
         /// ALL is 0xA7 and combines VERSION, CULTURE, PUBLIC_KEY_TOKEN, PROCESSORARCHITECTURE and
         /// RETARGETABLE.
         /// </summary>
-        ALL = 0x00000007 | 0x00000020 | 0x00000080
+        ALL = VERSION | CULTURE | PUBLIC_KEY_TOKEN | PROCESSORARCHITECTURE | RETARGETABLE
     };
 
     internal enum CreateAssemblyNameObjectFlags
