@@ -68,11 +68,7 @@ namespace ACLMInstaller
 
         private static string BuildStackTrace(string message)
         {
-            // Despite the frame lookup below, the full trace is appended, and calledMethodFrame is
-            // unused.
             StackTrace st = new StackTrace(true);
-            // get the calling method by moving up 1 frame
-            StackFrame calledMethodFrame = st.GetFrame(1);
             StringBuilder strTxt = new StringBuilder(message);
             strTxt.Append(System.Environment.NewLine);
             strTxt.Append("  StackTrace is: ");
@@ -95,7 +91,6 @@ namespace ACLMInstaller
                     }
                     string subFolderName = Path.GetDirectoryName(strFileName);
                     string tempString = Path.GetFileNameWithoutExtension(strFileName);
-                    string extName = Path.GetExtension(strFileName);
 
                     // Matches rolled files such as ACLMInstallLog20240101-120000_3.txt. The base
                     // file has no _n suffix, so it yields no number.
