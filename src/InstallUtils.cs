@@ -250,7 +250,6 @@ namespace ACLMInstaller
                 if (sys.GetWMIProperties())
                 {
                     LogUtil.LogMsg("Setting registry key values for ProductLine and SysId");
-                    string str64RegPath = InstallUtils.is64Bit ? @"Wow6432Node\" : "";
                     // OpenSubKey returns null if ExtractRegistry did not create the key, and the
                     // resulting exception is caught and reported as false. Only SysID is written,
                     // even though the log mentions ProductLine.
@@ -275,7 +274,6 @@ namespace ACLMInstaller
             try
             {
                 LogUtil.LogMsg("Deleting registry keys");
-                string str64RegPath = InstallUtils.is64Bit ? @"Wow6432Node\" : "";
                 // Throws if the key is absent, so uninstalling twice logs an error and returns
                 // false.
                 Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + str64RegPath + "MellaDor\\CPSS8");
@@ -484,15 +482,13 @@ namespace ACLMInstaller
         {
             try
             {
-                string prefix_reg = InstallUtils.is64Bit ? @"Wow6432Node\" : "";
-
                 // Checks for the key first so a clean machine does not throw from
                 // DeleteSubKeyTree.
-                RegistryKey cpss8Key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + prefix_reg + "MellaDor\\CPSS8");
+                RegistryKey cpss8Key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\" + str64RegPath + "MellaDor\\CPSS8");
                 if (cpss8Key != null)
                 {
                     cpss8Key.Close();
-                    Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + prefix_reg + "MellaDor\\CPSS8");
+                    Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\" + str64RegPath + "MellaDor\\CPSS8");
                 }
             }
             catch (Exception ex)
