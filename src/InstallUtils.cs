@@ -218,9 +218,9 @@ namespace ACLMInstaller
                         // CopyFilesProgramFiles must run before this method.
                         FileVersionInfo hpassetVersion = FileVersionInfo.GetVersionInfo(hpasset_fileName);
                         string version = hpassetVersion.FileVersion;
-                        string context = rdrReg.ReadToEnd();
-                        context = context.Replace("\"Version\"=\"0.0.0.0\"", "\"Version\"=\"" + version + "\"");
-                        File.WriteAllText(extractedFilesDir + "ACLMRegistry.reg", context);
+                        string content = rdrReg.ReadToEnd();
+                        content = content.Replace("\"Version\"=\"0.0.0.0\"", "\"Version\"=\"" + version + "\"");
+                        File.WriteAllText(extractedFilesDir + "ACLMRegistry.reg", content);
                     }
                 }
 
